@@ -22,7 +22,7 @@ namespace Prideto.Diagnostics
     }
 
     /// <summary>Dependency-free rolling line chart for the diagnostics dashboard.</summary>
-    internal sealed class Chart : Control
+    internal sealed partial class Chart : Control
     {
         public List<Sample> Samples;
         public double Min, Max;                 // preferred vertical range

@@ -194,6 +194,28 @@ namespace Prideto.Diagnostics
             return inv;
         }
 
+        // ---- Live readings ---------------------------------------------
+
+        /// <summary>One reading for the dashboard's charts; each value is null where WMI gives nothing.</summary>
+        public static Sample ReadSample()
+        {
+            var cpus = Wmi("SELECT LoadPercentage, CurrentClockSpeed FROM Win32_Processor");
+            double? Average(string name)
+            {
+                var values = cpus.Select(c => Prop(c, name)).Where(v => v != null).Select(v => Convert.ToDouble(v)).ToList();
+                return values.Count > 0 ? values.Average() : (double?)null;
+            }
+            // Thermal zones report tenths of a kelvin; the hottest zone stands for the CPU.
+            var zones = Wmi("SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature", @"root\wmi")
+                .Select(z => Prop(z, "CurrentTemperature")).Where(v => v != null)
+                .Select(v => Convert.ToDouble(v) / 10 - 273.15).ToList();
+            return new Sample {
+                CpuLoad  = Average("LoadPercentage"),
+                CpuClock = Average("CurrentClockSpeed"),
+                CpuTemp  = zones.Count > 0 ? zones.Max() : (double?)null,
+            };
+        }
+
         // ---- Physical disks: wear / health / temperature ----------------
 
         /// <summary>
