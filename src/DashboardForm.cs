@@ -17,10 +17,10 @@ namespace Prideto.Diagnostics
     {
         internal readonly ListView InventoryList = NewList("Item", "Value");
         internal readonly ListView ErrorList = NewList("Category", "Count", "Details");
-        internal readonly Button BatteryButton = NewButton("Battery report");
+        readonly Button _batteryButton = NewButton("Battery report");
         internal readonly Button StressButton = NewButton("GPU stress");
-        internal readonly Label Status = NewLabel();
-        internal readonly Label StressStatus = NewLabel();
+        readonly Label _status = NewLabel();
+        readonly Label _stressStatus = NewLabel();
         /// <summary>One log of readings, shared by every chart.</summary>
         internal readonly List<Sample> Samples = new List<Sample>();
         internal GpuStressForm Stress;
@@ -34,13 +34,13 @@ namespace Prideto.Diagnostics
             ClientSize = new Size(1200, 780);
             BackColor = Theme.Background;
             ForeColor = Theme.Text;
-            Status.Text = "Reading this PC...";
+            _status.Text = "Reading this PC...";
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(6) };
             bar.Controls.Add(new Label { Text = "Diagnostics", AutoSize = true, ForeColor = Theme.Brand,
                 Font = new Font(Font.FontFamily, 14f, FontStyle.Bold), Margin = new Padding(0, 2, 12, 0) });
-            bar.Controls.AddRange(new Control[] { BatteryButton, StressButton, StressStatus, Status });
-            BatteryButton.Click += (s, e) => ShowBatteryReport();
+            bar.Controls.AddRange(new Control[] { _batteryButton, StressButton, _stressStatus, _status });
+            _batteryButton.Click += (s, e) => ShowBatteryReport();
             StressButton.Click += (s, e) => StartStress();
 
             var lists = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
@@ -83,7 +83,7 @@ namespace Prideto.Diagnostics
             await Task.Run(() => { inv = Collectors.ReadInventory(); scan = Collectors.ReadErrors(7); });
             ShowInventory(inv);
             ShowErrors(scan);
-            Status.Text = "";
+            _status.Text = "";
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -145,9 +145,9 @@ namespace Prideto.Diagnostics
         void ShowBatteryReport()
         {
             var path = Collectors.BatteryReportHtmlPath();
-            if (path == null) { Status.Text = "No battery report was produced: this PC reports no battery."; return; }
-            try { Process.Start(path); Status.Text = "Battery report opened."; }
-            catch (Win32Exception) { Status.Text = "Battery report saved at " + path; }
+            if (path == null) { _status.Text = "No battery report was produced: this PC reports no battery."; return; }
+            try { Process.Start(path); _status.Text = "Battery report opened."; }
+            catch (Win32Exception) { _status.Text = "Battery report saved at " + path; }
         }
 
         void StartStress()
@@ -165,11 +165,11 @@ namespace Prideto.Diagnostics
             if (Stress != null)
             {
                 sample.Score = Stress.TakeFrames() * Stress.Passes;
-                // The run's first score, once frames are drawn, is its baseline, so a drop under
-                // heat shows against it.
-                if (_baseline == null && sample.Score > 0) _baseline = sample.Score;
+                // The run's first score over a whole second of drawing is its baseline, so a drop
+                // under heat shows against it.
+                if (_baseline == null && Samples.LastOrDefault()?.Score > 0) _baseline = sample.Score;
                 sample.Baseline = _baseline;
-                StressStatus.Text = Stress.Error ?? "GPU stress on " + Stress.Renderer;
+                _stressStatus.Text = Stress.Error ?? "GPU stress on " + Stress.Renderer;
             }
             Samples.Add(sample);
             foreach (var c in _charts) c.Invalidate();

@@ -58,10 +58,11 @@ namespace Prideto.Diagnostics.Tests
 
             form.StressButton.PerformClick();
             var stress = form.Stress;
-            Pump(4);
-            var scored = form.Samples.Where(s => s.Score > 0).ToList();
-            Assert.NotEmpty(scored);
-            Assert.All(scored, s => Assert.Equal(scored[0].Score, s.Baseline));
+            Pump(5);
+            var run = form.Samples.SkipWhile(s => s.Baseline == null).ToList();
+            Assert.NotEmpty(run);
+            Assert.All(run, s => Assert.Equal(run[0].Score, s.Baseline));
+            Assert.True(run[0].Score > 0);
             stress.Close();
             var count = form.Samples.Count;
             Pump(2, () => form.Samples.Count > count);
