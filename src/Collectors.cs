@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -327,7 +328,7 @@ namespace Prideto.Diagnostics
 
         // ---- Error logs ------------------------------------------------
 
-        static string Categorize(System.Diagnostics.Eventing.Reader.EventRecord e)
+        static string Categorize(EventRecord e)
         {
             var prov = e.ProviderName ?? "";
             var id = e.Id;
@@ -344,16 +345,16 @@ namespace Prideto.Diagnostics
             return "system";
         }
 
-        static IEnumerable<System.Diagnostics.Eventing.Reader.EventRecord> Query(string log, string xpath, int max)
+        static IEnumerable<EventRecord> Query(string log, string xpath, int max)
         {
-            var q = new System.Diagnostics.Eventing.Reader.EventLogQuery(log, System.Diagnostics.Eventing.Reader.PathType.LogName, xpath) { ReverseDirection = true };
-            System.Diagnostics.Eventing.Reader.EventLogReader r;
-            try { r = new System.Diagnostics.Eventing.Reader.EventLogReader(q); }
+            var q = new EventLogQuery(log, PathType.LogName, xpath) { ReverseDirection = true };
+            EventLogReader r;
+            try { r = new EventLogReader(q); }
             catch { yield break; }
             using (r)
                 for (int i = 0; i < max; i++)
                 {
-                    System.Diagnostics.Eventing.Reader.EventRecord rec;
+                    EventRecord rec;
                     // C# does not allow yield return inside a try that has a catch, so the read is
                     // guarded here and the yield happens outside. Any read error simply ends the
                     // sequence.
@@ -370,7 +371,7 @@ namespace Prideto.Diagnostics
             var since = (long)TimeSpan.FromDays(days).TotalMilliseconds;
             // Example: 7 days gives 604800000 ms, so only events newer than that age match.
             var lvl = $"TimeCreated[timediff(@SystemTime) <= {since}]";
-            var raw = new List<System.Diagnostics.Eventing.Reader.EventRecord>();
+            var raw = new List<EventRecord>();
             // System and Application channels only.
             raw.AddRange(Query("System",      $"*[System[(Level=1 or Level=2) and {lvl}]]", 1500));
             // WHEA events are fetched at any level, so hardware warnings are included as well.
@@ -380,8 +381,8 @@ namespace Prideto.Diagnostics
 
             // dedupe by (log, record id), newest first
             var seen = new HashSet<string>();
-            var buf = new List<System.Diagnostics.Eventing.Reader.EventRecord>();
-            var buf2 = new List<System.Diagnostics.Eventing.Reader.EventRecord>();
+            var buf = new List<EventRecord>();
+            var buf2 = new List<EventRecord>();
             // Sorting before the dedupe keeps the newest copy. Records with no TimeCreated sort
             // last.
             foreach (var e in raw.OrderByDescending(r => r.TimeCreated))
