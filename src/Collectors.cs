@@ -370,19 +370,19 @@ namespace Prideto.Diagnostics
             // timediff() takes milliseconds.
             var since = (long)TimeSpan.FromDays(days).TotalMilliseconds;
             // Example: 7 days gives 604800000 ms, so only events newer than that age match.
-            var lvl = $"TimeCreated[timediff(@SystemTime) <= {since}]";
+            var recent = $"TimeCreated[timediff(@SystemTime) <= {since}]";
             var raw = new List<EventRecord>();
             // System and Application channels only.
-            raw.AddRange(Query("System",      $"*[System[(Level=1 or Level=2) and {lvl}]]", 1500));
+            raw.AddRange(Query("System",      $"*[System[(Level=1 or Level=2) and {recent}]]", 1500));
             // WHEA events are fetched at any level, so hardware warnings are included as well.
             // Overlaps with the first System query are removed by the dedupe below.
-            raw.AddRange(Query("System",      $"*[System[Provider[@Name='Microsoft-Windows-WHEA-Logger'] and {lvl}]]", 200));
-            raw.AddRange(Query("Application", $"*[System[(Level=1 or Level=2) and {lvl}]]", 400));
+            raw.AddRange(Query("System",      $"*[System[Provider[@Name='Microsoft-Windows-WHEA-Logger'] and {recent}]]", 200));
+            raw.AddRange(Query("Application", $"*[System[(Level=1 or Level=2) and {recent}]]", 400));
 
             // dedupe by (log, record id), newest first
             var seen = new HashSet<string>();
-            var buf = new List<EventRecord>();
-            var buf2 = new List<EventRecord>();
+            var important = new List<EventRecord>();
+            var rest = new List<EventRecord>();
             // Sorting before the dedupe keeps the newest copy. Records with no TimeCreated sort
             // last.
             foreach (var e in raw.OrderByDescending(r => r.TimeCreated))
@@ -390,11 +390,11 @@ namespace Prideto.Diagnostics
                 {
                     var c = Categorize(e);
                     scan.Counts[c]++;
-                    (ErrorScan.IsImportant(c) ? buf : buf2).Add(e);
+                    (ErrorScan.IsImportant(c) ? important : rest).Add(e);
                 }
 
             // Important categories first, then fill remaining capacity from the rest.
-            foreach (var e in buf.Concat(buf2).Take(400))
+            foreach (var e in important.Concat(rest).Take(400))
             {
                 string msg;
                 try { msg = e.FormatDescription() ?? ""; } catch { msg = ""; }
@@ -436,7 +436,7 @@ namespace Prideto.Diagnostics
                 };
                 using (var p = Process.Start(psi))
                 {
-                    // The stdout read starts before WaitForExit for the same reason: waiting first
+                    // The stdout read starts before WaitForExit, because waiting first
                     // could deadlock on a full stdout pipe.
                     var outTask = p.StandardOutput.ReadToEndAsync();
                     // Stderr is drained but discarded. If nothing read it, a child that writes
