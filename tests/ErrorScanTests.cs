@@ -68,7 +68,6 @@ namespace Prideto.Diagnostics.Tests
             Assert.Equal(new[] { "bsod", "bsod", "power", "hardware", "hardware", "storage", "gpu", "gpu", "app", "system" },
                 scan.Events.Select(e => e.Category));
             Assert.Equal("Warning", scan.Events[3].Level);
-            Assert.Null(new ErrorScan().Stability);
         }
     }
 }

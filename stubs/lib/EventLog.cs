@@ -12,7 +12,7 @@ using System.Xml.Linq;
 
 namespace System.Diagnostics.Eventing.Reader
 {
-    public enum PathType { LogName = 1, FilePath = 2 }
+    public enum PathType { LogName = 1 }
 
     public class EventLogQuery
     {

@@ -60,9 +60,7 @@ namespace System.Management
                 var all = new Dictionary<string, object>(instance, StringComparer.OrdinalIgnoreCase);
                 if (!conditions.All(c => Matches(all, c))) continue;
                 var selected = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                foreach (var p in props)
-                    if (p == "*") foreach (var kv in all) selected[kv.Key] = kv.Value;
-                    else selected[p] = all.TryGetValue(p, out var v) ? v : null;
+                foreach (var p in props) selected[p] = all.TryGetValue(p, out var v) ? v : null;
                 result.Add(new ManagementBaseObject(selected));
             }
             return result;
